@@ -15,7 +15,7 @@ namespace DianBiao
     class Dianbiao
     {
         static ILog log;
-        private static string IP { get => "172.16.1.49"; }
+        private static string IP { get => Environment.GetEnvironmentVariable("DIANBIAO_IP") ?? "172.16.1.49"; }
         private static int Port { get => 6800; }
         static byte[] longinBytes = { 0x68, 0x32, 0x00, 0x32, 0x00, 0x68, 0xC9, 0x59, 0x04, 0x01, 0x00, 0x00, 0x02, 0x70, 0x00, 0x00, 0x01, 0x00, 0x9A, 0x16};
         static byte[] longinReturn = { 0x68, 0x32, 0x00, 0x32, 0x00, 0x68, 0x0B, 0x59, 0x04, 0x01, 0x00, 0x00, 0x00, 0x60, 0x00, 0x00, 0x01, 0x00, 0xCA, 0x16 };
@@ -159,7 +159,7 @@ namespace DianBiao
                     if (checkCode.ToUpper() != frame[lastIndex + 1].ToString("X2"))
                     {
                         log.Info(string.Format("CRC校验错误：{0}", checkCode));
-                        return;
+                        continue;
                     }
                     //判断是否为登录报文
                     if (frame.SequenceEqual(longinBytes))

@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 namespace ToolKitlib
 {
-    class ToolKit
+    public static class ToolKit
     {
         /// <summary>
         /// Returns each byte's decimal value with no separator, so "3F0A" gives "6310". Digits must
@@ -143,7 +143,7 @@ namespace ToolKitlib
         /// A length of 0 means the whole array is used. Any other length must not exceed
         /// data.Length.
         /// </summary>
-        public static string byteArrayToHexString(byte[] data, int length = 0)
+        public static string byteArrayToHexString(this byte[] data, int length = 0)
         {
             int Len = 0;
             if (length != 0)
@@ -161,7 +161,7 @@ namespace ToolKitlib
 
 
 
-        public static byte[] hexStringToByteArray(string v)
+        public static byte[] hexStringToByteArray(this string v)
         {
 
             v = v.Replace(" ", "");
