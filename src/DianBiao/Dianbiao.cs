@@ -28,7 +28,8 @@ namespace DianBiao
         /// </summary>
         public static List<string> idOnLine = new List<string>();
         /// <summary>
-        /// Keyed by the same id as idOnLine. addOnLine always changes both together.
+        /// Keyed by the same id as idOnLine. addOnLine always changes both together, under a lock
+        /// on OnLineDic.
         /// </summary>
         public static Dictionary<string, Socket> OnLineDic = new Dictionary<string, Socket>();
         /// <summary>
@@ -76,6 +77,7 @@ namespace DianBiao
             catch (Exception ex)
             {
                 log.Info(string.Format("服务器初始化异常:{0}", ex.Message));
+                Environment.Exit(1);
             }
 
         }
@@ -164,7 +166,9 @@ namespace DianBiao
                     //判断是否为登录报文
                     if (frame.SequenceEqual(longinBytes))
                     {
-                        clientSocket.Send(longinReturn);
+                        // A failed send does not throw: the next Receive reports the lost connection
+                        // and takes the client offline.
+                        clientSocket.Send(longinReturn, 0, longinReturn.Length, SocketFlags.None, out _);
                         // After replying to a login, the task pauses one second before reading
                         // again.
                         Thread.Sleep(1000);
@@ -174,6 +178,7 @@ namespace DianBiao
 
                 }
             }
+            clientSocket.Close();
         }
         ///<summary>
         /// 添加或下线一个客户端
@@ -182,15 +187,18 @@ namespace DianBiao
         {
             try
             {
-                if (isAdd)
+                lock (OnLineDic)
                 {
-                    idOnLine.Add(clientIp);
-                    OnLineDic.Add(clientIp, clientSocket);
-                }
-                else
-                {
-                    idOnLine.Remove(clientIp);
-                    OnLineDic.Remove(clientIp);
+                    if (isAdd)
+                    {
+                        idOnLine.Add(clientIp);
+                        OnLineDic.Add(clientIp, clientSocket);
+                    }
+                    else
+                    {
+                        idOnLine.Remove(clientIp);
+                        OnLineDic.Remove(clientIp);
+                    }
                 }
             }
             catch (Exception ex)

@@ -34,6 +34,7 @@ namespace DianBiao.Tests
             using (var program = new RunningProgram("not-an-ip"))
             {
                 Assert.True(program.WaitFor("服务器初始化异常", 0));
+                Assert.Equal(1, program.WaitForExit());
             }
         }
 
@@ -132,6 +133,14 @@ namespace DianBiao.Tests
                         return true;
                 }
                 return false;
+            }
+
+            /// <summary>
+            /// Waits up to ten seconds for the program to end and gives its exit code, or null while it runs.
+            /// </summary>
+            public int? WaitForExit()
+            {
+                return process.WaitForExit(10000) ? process.ExitCode : (int?)null;
             }
 
             public TcpClient Connect()
