@@ -117,7 +117,7 @@ namespace DianBiao
                 {
                     length = clientSocket.Receive(buffer);//阻塞的
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     addOnLine(clientSocket.RemoteEndPoint.ToString(), clientSocket, false);
                     log.Info(string.Format("{0}下线了", clientSocket.RemoteEndPoint.ToString()));
