@@ -54,13 +54,11 @@ namespace ToolKitlib
 
         public static int getHeight4(byte data)
         {
-            int t=(data&0xf0)>>4;
-            return t;
+            return (data & 0xf0) >> 4;
         }
         public static int getLow4(byte data)
         {
-            int t = data & 0x0f;
-            return t;
+            return data & 0x0f;
         }
         public static string byteArrayToString(byte[] data, Encoding encoding)
         {
@@ -102,8 +100,7 @@ namespace ToolKitlib
                 if (i != 0 && i % 2 != 0)
                 {
 
-                    ushort num = (ushort)Convert.ToInt16(data[i - 1].ToString() + data[i].ToString(), fromBase);
-                    temp[(i - 1) / 2] = (byte)num;
+                    temp[(i - 1) / 2] = (byte)Convert.ToInt16(data[i - 1].ToString() + data[i].ToString(), fromBase);
                 }
             }
             return temp;
@@ -254,7 +251,7 @@ namespace ToolKitlib
             string[] arr = new string[] { message[0].ToString() + message[1].ToString(), message[2].ToString() + message[3].ToString(), message[4].ToString() + message[5].ToString(), message[6].ToString() + message[7].ToString() };
             for (int j = arr.Length - 1; j >= 0; j--)
             {
-                str.Append(arr[j].ToString());
+                str.Append(arr[j]);
             }
             return Convert.ToInt32(str.ToString(), 16).ToString();
         }
@@ -265,7 +262,6 @@ namespace ToolKitlib
         /// </summary>
         public static float byteToFloat(string message = null, byte[] bytes = null)
         {
-            byte[] bt = new byte[4];
             // Declared dynamic so the same Length and indexer code serves both the encoded string
             // and the byte array.
             dynamic item;
@@ -275,7 +271,6 @@ namespace ToolKitlib
                 item = bytes;
             StringBuilder resultString = new StringBuilder("");
             StringBuilder strCache = new StringBuilder("");
-            string[] strArray = new string[4];
             int strCount = 0;
             for (int i = 0; i < item.Length; i++)
             {
@@ -298,13 +293,13 @@ namespace ToolKitlib
             }
             // The trailing "-" leaves an empty last entry. Only entries 0 to 3 are read, and any
             // further pairs are ignored.
-            strArray=resultString.ToString().Split('-');
+            string[] strArray = resultString.ToString().Split('-');
 
-            byte bt_1 = byte.Parse(strArray[0].ToString());
-            byte bt_2 = byte.Parse(strArray[1].ToString());
-            byte bt_3 = byte.Parse(strArray[2].ToString());
-            byte bt_4 = byte.Parse(strArray[3].ToString());
-            bt = new byte[] { bt_1, bt_2, bt_3, bt_4 };
+            byte bt_1 = byte.Parse(strArray[0]);
+            byte bt_2 = byte.Parse(strArray[1]);
+            byte bt_3 = byte.Parse(strArray[2]);
+            byte bt_4 = byte.Parse(strArray[3]);
+            byte[] bt = new byte[] { bt_1, bt_2, bt_3, bt_4 };
             float value = BitConverter.ToSingle(bt, 0);
             return value;
         }
@@ -322,16 +317,14 @@ namespace ToolKitlib
             {
                   // Returns null when message has an odd length or fewer than two characters, and
                   // Array.Reverse then throws ArgumentNullException.
-                  byte[] vs = stringToByteArray(message, 16);
-                  byte[] bt =vs;
+                  byte[] bt = stringToByteArray(message, 16);
                   Array.Reverse(bt);
                   return bt;
             }
             else
             {
-                byte[] bytes = bytes_;
-                Array.Reverse(bytes);
-                return bytes;
+                Array.Reverse(bytes_);
+                return bytes_;
             }    
         }
         /// <summary>
